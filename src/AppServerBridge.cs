@@ -79,7 +79,7 @@ namespace ComBridge
             /// <summary>
             /// The catch order matters here and in every method below. FaultException derives from
             /// CommunicationException, so it must be caught first. Otherwise a service-side error
-            /// would trigger a reconnect and a repeated call instead of being reported.
+            /// would trigger a reconnect instead of being reported.
             /// </summary>
             public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
             {
@@ -97,28 +97,19 @@ namespace ComBridge
                 {
                     throw new System.Runtime.InteropServices.COMException(fex.Message);
                 }
-                catch (CommunicationException)
+                catch (CommunicationException cex)
                 {
-                    // The call is retried only once. An exception from the retry is not caught by
-                    // the sibling handlers, so it reaches the COM client unwrapped.
+                    // The session is rebuilt, but the batch is not sent again: the server may have
+                    // applied it before the connection dropped. The error goes to the COM client.
                     InicializaServer();
-                    object data = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                    if (data == null)
-                        return DBNull.Value;
-                    else
-                        return data;
-
+                    throw new COMException(cex.GetType().FullName + cex.Message);
                 }
-                catch (TimeoutException)
+                catch (TimeoutException tsex)
                 {
                     // TimeoutException does not derive from CommunicationException, so it needs
                     // its own reconnect path.
                     InicializaServer();
-                    object data = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                    if (data == null)
-                        return DBNull.Value;
-                    else
-                        return data;
+                    throw new COMException(tsex.GetType().FullName + tsex.Message);
                 }
                 catch (Exception ex)
                 {
@@ -558,8 +549,6 @@ namespace ComBridge
             {
                 try
                 {
-                    // The cast is repeated in each retry handler because this local is scoped to
-                    // the try block.
                     object[] parametrosEntrada = (object[])pDataIN;
                     object[] arrDatos;
                     int result = com.EjecutarSQL(parametrosEntrada, out arrDatos, out pStError);
@@ -570,26 +559,17 @@ namespace ComBridge
                 {
                     throw new System.Runtime.InteropServices.COMException(fex.Message);
                 }
-                catch (CommunicationException)
+                catch (CommunicationException cex)
                 {
-                    // A lost connection triggers one re-login and one repeated statement. If the
-                    // statement was already executed before the connection dropped, it runs a
-                    // second time.
+                    // A lost connection triggers one re-login, but the statement is not repeated:
+                    // it may have run before the connection dropped. The error goes to the client.
                     InicializaServer();
-                    object[] parametrosEntrada = (object[])pDataIN;
-                    object[] arrDatos;
-                    int result = com.EjecutarSQL(parametrosEntrada, out arrDatos, out pStError);
-                    pDataOUT = arrDatos;
-                    return result;
+                    throw new COMException(cex.GetType().FullName + "  " + cex.Message);
                 }
-                catch (TimeoutException )
+                catch (TimeoutException tsex)
                 {
                     InicializaServer();
-                    object[] parametrosEntrada = (object[])pDataIN;
-                    object[] arrDatos;
-                    int result = com.EjecutarSQL(parametrosEntrada, out arrDatos, out pStError);
-                    pDataOUT = arrDatos;
-                    return result;
+                    throw new COMException(tsex.GetType().FullName + "  " + tsex.Message);
                 }
                 catch (Exception ex)
                 {

@@ -18,12 +18,13 @@ namespace ComBridge.Tests
 
         /// <summary>
         /// A bridge logged in to the stand-in server, and a table of that name made through it
-        /// with the rows (1, one) and (2, two) when a name is given.
+        /// with the rows (1, one) and (2, two) when a name is given, through another address when
+        /// one is given.
         /// </summary>
-        AppServerBridge Login(string table = null)
+        AppServerBridge Login(string table = null, string address = null)
         {
             AppServerBridge bridge = new AppServerBridge();
-            bridge.Set_Appserver(server.Address, ServerFixture.Service);
+            bridge.Set_Appserver(address ?? server.Address, ServerFixture.Service);
             object dataOut;
             string error;
             Assert.Equal(0, bridge.ProgramLogin(new object[] { ServerFixture.User, ServerFixture.Password }, out dataOut, out error));
@@ -59,6 +60,12 @@ namespace ComBridge.Tests
             Assert.Equal(new object[] { new object[] { "seven" } }, dataOut);
             Assert.Equal(1, bridge.EjecutarSQL(new object[] { "SELECT FROM" }, out dataOut, out error));
             Assert.Contains("syntax error", error);
+            DroppingRelay relay = new DroppingRelay(server.Address);
+            using AppServerBridge dropped = Login(null, relay.Address);
+            relay.DropNextReply = true;
+            Assert.Throws<COMException>(() => dropped.EjecutarSQL(new object[] { "INSERT INTO SQLTEST VALUES (8, 'eight')" }, out dataOut, out error));
+            Assert.Equal(0, dropped.EjecutarSQL(new object[] { "SELECT COUNT(*) FROM SQLTEST WHERE ID = 8" }, out dataOut, out error));
+            Assert.Equal(new object[] { new object[] { 1L } }, dataOut);
         }
 
         [Fact]
@@ -85,6 +92,11 @@ namespace ComBridge.Tests
             Assert.Equal(DBNull.Value, bridge.AS_ApplyUpdates("UPDATES", new object[] { new object[] { 3, "three" } }, -1, out errorCount, ref ownerData));
             Assert.Equal(0, errorCount);
             Assert.Equal(new object[] { 3L, "three" }, bridge.AS_RowRequest("UPDATES", 3, 0, ref ownerData));
+            DroppingRelay relay = new DroppingRelay(server.Address);
+            using AppServerBridge dropped = Login(null, relay.Address);
+            relay.DropNextReply = true;
+            Assert.Throws<COMException>(() => dropped.AS_ApplyUpdates("UPDATES", new object[] { new object[] { 4, "four" } }, -1, out errorCount, ref ownerData));
+            Assert.Equal(new object[] { new object[] { 4L, "four" } }, bridge.AS_DataRequest("UPDATES", new object[] { 4 }));
         }
 
         [Fact]
