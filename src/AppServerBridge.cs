@@ -344,18 +344,18 @@ namespace ComBridge
                 }
                 catch (CommunicationException cex)
                 {
-                    // Connection problems are not thrown. They return 0 with the message in
-                    // p_txtError and 0 in p_data_out, so the client must check p_txtError. Only a
-                    // result of 1 is treated as failure by InicializaServer.
+                    // Connection problems are not thrown. They return 1, as a failed login does,
+                    // with the message in p_txtError and 0 in p_data_out, so InicializaServer
+                    // raises them too.
                     p_data_out = 0;
                     p_txtError = cex.Message;
-                    return 0;
+                    return 1;
                 }
                 catch (TimeoutException tsex)
                 {
                     p_data_out = 0;
                     p_txtError = tsex.Message;
-                    return 0;
+                    return 1;
                 }
                 catch (Exception ex)
                 {

@@ -205,7 +205,7 @@ namespace ComBridge.Tests
                 stopped.Set_Appserver(server.Address, ServerFixture.Service);
                 object dataOut;
                 string error;
-                Assert.Equal(0, stopped.ProgramLogin(new object[] { ServerFixture.User, ServerFixture.Password }, out dataOut, out error));
+                Assert.Equal(1, stopped.ProgramLogin(new object[] { ServerFixture.User, ServerFixture.Password }, out dataOut, out error));
                 Assert.NotEmpty(error);
             }
             finally
