@@ -71,7 +71,10 @@ namespace ComBridge
             // rebuild the same endpoint later.
             g_valueA = valueA;
             g_valueB = valueB;
-            // Each call replaces the current channel and does not close the one it replaces.
+            // Each call replaces the current channel and aborts the one it replaces, which may be
+            // faulted.
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = new ServiceWrapper<ServiceReference.IBridgeService>(valueA, valueB).Channel;
         }
 
