@@ -587,7 +587,8 @@ namespace ComBridge
 
         /// <summary>
         /// A faulted channel must be aborted, because Close on a faulted channel throws. A healthy
-        /// channel is closed gracefully so the session can end normally.
+        /// channel is closed gracefully so the session can end normally, and aborted when Close
+        /// fails because the connection is gone.
         /// </summary>
         public void Dispose()
         {
@@ -601,7 +602,18 @@ namespace ComBridge
                 }
                 else
                 {
-                    ((IClientChannel)com).Close();
+                    try
+                    {
+                        ((IClientChannel)com).Close();
+                    }
+                    catch (CommunicationException)
+                    {
+                        ((IClientChannel)com).Abort();
+                    }
+                    catch (TimeoutException)
+                    {
+                        ((IClientChannel)com).Abort();
+                    }
                 }
             }
         }
