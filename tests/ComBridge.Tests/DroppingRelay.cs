@@ -51,10 +51,9 @@ namespace ComBridge.Tests
                 {
                     // The connection's preamble names the address that the client called, and the
                     // server takes only its own. Both are 127.0.0.1 and a five-digit port, so one
-                    // stands in for the other at the same length.
-                    string text = Encoding.Latin1.GetString(buffer, 0, read);
-                    if (text.Contains(Address))
-                        Encoding.Latin1.GetBytes(text.Replace(Address, server.ToString()), buffer);
+                    // stands in for the other at the same length. Replies carry no address.
+                    if (!replies)
+                        Encoding.Latin1.GetBytes(Encoding.Latin1.GetString(buffer, 0, read).Replace(Address, server.ToString()), buffer);
                     await to.GetStream().WriteAsync(buffer.AsMemory(0, read));
                 }
             }
