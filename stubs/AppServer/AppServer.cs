@@ -32,7 +32,9 @@ namespace AppServer
             Password = args[3];
             DatabaseFile = args[4];
             ServiceHost host = new ServiceHost(typeof(BridgeService));
-            ServiceEndpoint endpoint = host.AddServiceEndpoint(typeof(IBridgeService), new NetTcpBinding(SecurityMode.None),
+            CustomBinding binding = new CustomBinding(new NetTcpBinding(SecurityMode.None));
+            binding.Elements.Add(new UntrackedTcpTransport(binding.Elements.Remove<TcpTransportBindingElement>()));
+            ServiceEndpoint endpoint = host.AddServiceEndpoint(typeof(IBridgeService), binding,
                                                                "net.tcp://" + args[0] + "/" + args[1]);
             foreach (OperationDescription operation in endpoint.Contract.Operations)
             {
@@ -286,6 +288,43 @@ namespace AppServer
             MessageFault messageFault = MessageFault.CreateFault(new FaultCode("Sender"), new FaultReason(error.Message));
             fault = Message.CreateMessage(version, messageFault, null);
             fault.Headers.RelatesTo = OperationContext.Current.IncomingMessageHeaders.MessageId;
+        }
+    }
+
+    /// <summary>
+    /// net.tcp whose listener keeps no list of the sessions it accepted. Mono's listener looks at
+    /// the sockets of those sessions each time it takes a new connection, and when one of them is
+    /// being closed at that moment it throws and drops the new connection, whose client then waits
+    /// until its timeout. With an empty list there is nothing to look at.
+    /// </summary>
+    class UntrackedTcpTransport : TcpTransportBindingElement
+    {
+        public UntrackedTcpTransport(TcpTransportBindingElement other)
+            : base(other)
+        {
+        }
+
+        public override BindingElement Clone()
+        {
+            return new UntrackedTcpTransport(this);
+        }
+
+        public override IChannelListener<TChannel> BuildChannelListener<TChannel>(BindingContext context)
+        {
+            IChannelListener<TChannel> listener = base.BuildChannelListener<TChannel>(context);
+            listener.GetType().GetField("accepted_channels", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .SetValue(listener, new UntrackedChannels<TChannel>());
+            return listener;
+        }
+    }
+
+    /// <summary>
+    /// A list that keeps nothing that is added to it.
+    /// </summary>
+    class UntrackedChannels<TChannel> : SynchronizedCollection<TChannel>
+    {
+        protected override void InsertItem(int index, TChannel item)
+        {
         }
     }
 }
