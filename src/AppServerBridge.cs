@@ -10,7 +10,7 @@ namespace ComBridge
     ComVisible(true)]
     public interface IAppServerBridge
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string server, string service);
 
         int ProgramLogin(object p_data_in, out object p_data_out,  out string p_txtError);
 
@@ -42,8 +42,8 @@ namespace ComBridge
             object g_data_in;
             object g_data_out;
             string g_Txterror;
-            string g_valueA;
-            string g_valueB;
+            string g_server;
+            string g_service;
         private const string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
         public AppServerBridge()
@@ -60,22 +60,22 @@ namespace ComBridge
         {
             // A new channel is needed because a channel that threw CommunicationException or
             // TimeoutException may be faulted and cannot be reused.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_server, g_service);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
                 throw new System.Runtime.InteropServices.COMException(g_Txterror);
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string server, string service)
         {
             // The values are stored before the channel is created so that InicializaServer can
             // rebuild the same endpoint later.
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_server = server;
+            g_service = service;
             // Each call replaces the current channel and aborts the one it replaces, which may be
             // faulted.
             if (com != null)
                 ((IClientChannel)com).Abort();
-            com = new ServiceWrapper<ServiceReference.IBridgeService>(valueA, valueB).Channel;
+            com = new ServiceWrapper<ServiceReference.IBridgeService>(server, service).Channel;
         }
 
         #region IAppServer Members
