@@ -44,7 +44,7 @@ namespace ComBridge
             string g_Txterror;
             string g_server;
             string g_service;
-        private const string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        private const string InactivityMessage = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
         public AppServerBridge()
         {
@@ -207,7 +207,7 @@ namespace ComBridge
                 {
                     // Unlike AS_GetRecords, a timeout here is not retried. It is reported with the
                     // fixed inactivity message and the client must log in again.
-                    throw new COMException(ex.GetType().FullName + Message);
+                    throw new COMException(ex.GetType().FullName + InactivityMessage);
                 }
                 catch (Exception ex)
                 {
@@ -234,7 +234,7 @@ namespace ComBridge
                 }
                 catch (TimeoutException ex)
                 {
-                    throw new COMException(ex.GetType().FullName + Message);
+                    throw new COMException(ex.GetType().FullName + InactivityMessage);
                 }
                 catch (Exception ex)
                 {
@@ -259,7 +259,7 @@ namespace ComBridge
                 }
                 catch (TimeoutException ex)
                 {
-                    throw new COMException(ex.GetType().FullName + Message);
+                    throw new COMException(ex.GetType().FullName + InactivityMessage);
                 }
                 catch (Exception ex)
                 {
@@ -285,7 +285,7 @@ namespace ComBridge
                 }
                 catch (TimeoutException ex)
                 {
-                    throw new COMException(ex.GetType().FullName + Message);
+                    throw new COMException(ex.GetType().FullName + InactivityMessage);
                 }
                 catch (Exception ex)
                 {
@@ -313,7 +313,7 @@ namespace ComBridge
                 }
                 catch (TimeoutException ex)
                 {
-                    throw new COMException(ex.GetType().FullName + Message);
+                    throw new COMException(ex.GetType().FullName + InactivityMessage);
                 }
                 catch (Exception ex)
                 {
@@ -398,11 +398,11 @@ namespace ComBridge
                 }
                 catch (CommunicationException cex)
                 {
-                    throw new COMException(cex.GetType().FullName + Message);
+                    throw new COMException(cex.GetType().FullName + InactivityMessage);
                 }
                 catch (TimeoutException tsex)
                 {
-                    throw new COMException(tsex.GetType().FullName + Message);
+                    throw new COMException(tsex.GetType().FullName + InactivityMessage);
                 }
                 catch (Exception ex)
                 {
@@ -429,11 +429,11 @@ namespace ComBridge
                 }
                 catch (CommunicationException cex)
                 {
-                    throw new COMException(cex.GetType().FullName + "  " + Message);
+                    throw new COMException(cex.GetType().FullName + "  " + InactivityMessage);
                 }
                 catch (TimeoutException tsex)
                 {
-                    throw new COMException(tsex.GetType().FullName + "  " + Message);
+                    throw new COMException(tsex.GetType().FullName + "  " + InactivityMessage);
                 }
                 catch (Exception ex)
                 {
@@ -453,11 +453,11 @@ namespace ComBridge
                 }
                 catch (CommunicationException cex)
                 {
-                    throw new COMException(cex.GetType().FullName + "  " + Message);
+                    throw new COMException(cex.GetType().FullName + "  " + InactivityMessage);
                 }
                 catch (TimeoutException tsex)
                 {
-                    throw new COMException(tsex.GetType().FullName + "  " + Message);
+                    throw new COMException(tsex.GetType().FullName + "  " + InactivityMessage);
                 }
                 catch (Exception ex)
                 {
@@ -482,11 +482,11 @@ namespace ComBridge
                 }
                 catch (CommunicationException cex)
                 {
-                    throw new COMException(cex.GetType().FullName + "  " + Message);
+                    throw new COMException(cex.GetType().FullName + "  " + InactivityMessage);
                 }
                 catch (TimeoutException tsex)
                 {
-                    throw new COMException(tsex.GetType().FullName + "  " + Message);
+                    throw new COMException(tsex.GetType().FullName + "  " + InactivityMessage);
                 }
                 catch (Exception ex)
                 {
@@ -510,11 +510,11 @@ namespace ComBridge
                 }
                 catch (CommunicationException cex)
                 {
-                    throw new COMException(cex.GetType().FullName + "  " + Message);
+                    throw new COMException(cex.GetType().FullName + "  " + InactivityMessage);
                 }
                 catch (TimeoutException tsex)
                 {
-                    throw new COMException(tsex.GetType().FullName + "  " + Message);
+                    throw new COMException(tsex.GetType().FullName + "  " + InactivityMessage);
                 }
                 catch (Exception ex)
                 {
@@ -535,11 +535,11 @@ namespace ComBridge
                 }
                 catch (CommunicationException cex)
                 {
-                    throw new COMException(cex.GetType().FullName + "  " + Message);
+                    throw new COMException(cex.GetType().FullName + "  " + InactivityMessage);
                 }
                 catch (TimeoutException tsex)
                 {
-                    throw new COMException(tsex.GetType().FullName + "  " + Message);
+                    throw new COMException(tsex.GetType().FullName + "  " + InactivityMessage);
                 }
                 catch (Exception ex)
                 {
