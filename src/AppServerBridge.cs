@@ -420,8 +420,7 @@ namespace ComBridge
             {
                 try
                 {
-                    DateTime lDataOUT = com.BuscarFechaServidor();
-                    return lDataOUT;                        
+                    return com.BuscarFechaServidor();
                 }
                 catch (FaultException fex)
                 {
@@ -501,8 +500,7 @@ namespace ComBridge
                     // pDataIN must be an object[]. GenerarRMT and AsignaEmpresa both send the
                     // array unchanged.
                     object[] parametrosEntrada = (object[])pDataIN;
-                    int result = com.GenerarRMT(parametrosEntrada);                                                           
-                    return result;
+                    return com.GenerarRMT(parametrosEntrada);
                 }
                 catch (FaultException fex)
                 {
